@@ -24,6 +24,7 @@ public static class MidaDexExtensions
 
         var opts = section.Get<MidaDexOptions>() ?? new MidaDexOptions();
         MergeDefaultOverrides(opts);
+        SciezkaDziennika.PrzygotujKatalog(opts.ConnectionString);
 
         services.AddDbContextFactory<LogDbContext>(o => o.UseSqlite(opts.ConnectionString));
         services.AddSingleton<LogReader>();

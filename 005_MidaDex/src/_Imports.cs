@@ -1,6 +1,6 @@
 global using MidaDex.Data;
-global using MidaDex.Options;
-global using MidaDex.Pages;
+global using MidaDex;
+global using MidaDex.Components.Pages;
 global using MidaDex.Services;
 global using MidaDex.Sinks;
 global using Microsoft.AspNetCore.Authorization;

@@ -815,13 +815,13 @@ public class LogBrowser : ComponentBase, IDisposable
                 .ToList();
 
             var result = await Reader.GetPageAsync(new LogQueryParams(
-                From: from,
+                Since: from,
                 Levels: levelsFilter,
                 Search: string.IsNullOrWhiteSpace(search) ? null : search,
-                Source: string.IsNullOrWhiteSpace(sourceFilter) ? null : sourceFilter,
+                SourceFilter: string.IsNullOrWhiteSpace(sourceFilter) ? null : sourceFilter,
                 BeforeId: currentBeforeId,
                 PageSize: pageSize,
-                Apps: string.IsNullOrEmpty(appFilter) ? null : new[] { appFilter },
+                AppFilters: string.IsNullOrEmpty(appFilter) ? null : new[] { appFilter },
                 PropertyFilters: propPairs.Count == 0 ? null : propPairs));
 
             filteredTotal = result.FilteredTotal;
