@@ -6,14 +6,13 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Http;
 using PelvoTor.Services;
 using ClosedXML.Excel;
-using BeldarelERPConnector.Shared;
+using InspigoERPConnector.Shared;
 using System.Security.Claims;
 using System.Text.Json;
 
 namespace PelvoTor.Components.Pages
 {
     [Authorize(Policy = "analytics")]
-    [Route("/analytics")]
     public partial class Analytics : ComponentBase
     {
         /// <summary>

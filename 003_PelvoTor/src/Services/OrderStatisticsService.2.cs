@@ -26,7 +26,7 @@ public partial class OrderStatisticsService
         };
     }
 
-    public async Task<List<OrderInfo>> GetOrderInfo(DateTime startDate, DateTime endDate, ApplicationDbContext db, bool includeShipment = false)
+    public async Task<List<OrderInfo>> LoadPackerWorkloadOrdersAsync(ApplicationDbContext db, DateTime startDate, DateTime endDate, bool includeShipment = false)
     {
         var range = DayRange.Of(startDate, endDate);
 
@@ -55,14 +55,13 @@ public partial class OrderStatisticsService
         {
             Id = e.Id,
             OrderId = e.OrderId,
-            Branch = e.Branch,
-            StartedAt = e.StartedAt,
+            PackingUserId = e.PackerUserId,
+            PackingStartedAt = e.StartedAt,
             PackingFinishedAt = e.FinishedAt,
-            Numerator = e.OrderNumber,
-            PostalServiceId = e.PostalServiceId,
-            Worker = e.WorkerName,
-            Station = e.Station,
-            DurationSeconds = e.DurationSeconds,
+            ItemsCount = e.ItemsCount,
+            OrderLinesCount = e.OrderLinesCount,
+            TotalWeight = e.TotalWeight,
+            PackingTimeSimulated = e.Simulated,
             ShipmentName = shipmentByOrder.GetValueOrDefault(e.OrderId),
         }).ToList();
     }

@@ -127,8 +127,8 @@ namespace PelvoTor.Services
                 Task.Run(() => result.HourlyPackingAnalysis = CalculateHourlyPackingPerformanceAnalysis(packingOrders)),
                 Task.Run(() => result.PerformanceTrend = CalculatePerformanceTrendAnalysis(collectingOrders)),
                 Task.Run(() => result.PackingPerformanceTrend = CalculatePackingPerformanceTrendAnalysis(packingOrders)),
-                Task.Run(() => result.CollectorHourlyAnalysis = CalculateUserHourlyAnalysis(collectingOrders, users, isCollector: true, simulatedOrdersMode: simulatedOrdersMode)),
-                Task.Run(() => result.PackerHourlyAnalysis = CalculateUserHourlyAnalysis(packerEventOrders, users, isCollector: false, simulatedOrdersMode: simulatedOrdersMode))
+                Task.Run(() => result.CollectorHourlyAnalysis = CalculateUserHourlyAnalysis(collectingOrders, users, isCollecting: true, simulatedOrdersMode: simulatedOrdersMode)),
+                Task.Run(() => result.PackerHourlyAnalysis = CalculateUserHourlyAnalysis(packerEventOrders, users, isCollecting: false, simulatedOrdersMode: simulatedOrdersMode))
             });
 
             return result;

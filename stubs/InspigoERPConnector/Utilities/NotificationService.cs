@@ -1,4 +1,4 @@
-// Stand-in for InspigoERPConnector.Shared.Utilities.NotificationService: the app-wide alert shown by the layout.
+// Stand-in for InspigoERPConnector.Shared.Utilities.NotificationService: holds the app-wide alert that the layout shows.
 namespace InspigoERPConnector.Shared.Utilities;
 
 public class NotificationService
@@ -7,12 +7,9 @@ public class NotificationService
     public string? AlertType { get; private set; }
     public string? AlertMessage { get; private set; }
 
-    public event Action? OnChange;
-
     public void SetAlert(string type, string message)
     {
         AlertType = type;
         AlertMessage = message;
-        OnChange?.Invoke();
     }
 }

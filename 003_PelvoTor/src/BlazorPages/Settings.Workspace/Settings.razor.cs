@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using PelvoTor.Data;
-using BeldarelERPConnector.Shared.Sellasist;
+using InspigoERPConnector.Shared.Sellasist;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

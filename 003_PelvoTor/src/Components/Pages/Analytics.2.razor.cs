@@ -11,8 +11,6 @@ using ClosedXML.Excel;
 namespace PelvoTor.Components.Pages;
 
 [Authorize(Policy = "analytics")]
-[Route("/analytics")]
-[Analytics.InteractiveServerRenderMode]
 public partial class Analytics : ComponentBase
 {
     // ─── Services ──────────────────────────────────────────────────────────────

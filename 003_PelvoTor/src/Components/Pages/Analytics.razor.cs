@@ -3,7 +3,6 @@ using PelvoTor.Services;
 using PelvoTor.Services.Models;
 using Microsoft.JSInterop;
 using System.Security.Claims;
-using PelvoTor.Constants;
 using PelvoTor.Components.Shared;
 using Microsoft.AspNetCore.Http;
 

@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
-using BeldarelERPConnector.Shared.UserInfo;
+using InspigoERPConnector.Shared.UserInfo;
 
 namespace PelvoTor.Data
 {

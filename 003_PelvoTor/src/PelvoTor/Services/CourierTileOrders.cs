@@ -2,9 +2,9 @@ namespace PelvoTor.Services;
 
 public enum CourierTileListMode
 {
-    ToShip = 0,
+    Waiting = 0,
     Overdue = 1,
-    Packed = 2,
+    PackedToday = 2,
     BeyondWindow = 3
 }
 

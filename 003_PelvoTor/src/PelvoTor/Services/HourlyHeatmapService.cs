@@ -38,7 +38,7 @@ public class HourlyHeatmapService
                     UserId = o.CollectingUserId!.Value,
                     StartedAt = o.CollectingStartedAt!.Value,
                     FinishedAt = o.CollectingFinishedAt!.Value,
-                    OrdersInCartSession = o.OrdersInCartSession,
+                    OrdersInCartSession = o.OrdersInCartSession ?? 0,
                     HasCartSession = o.CartSessionId != null && o.CartSessionId != "",
                 })
                 .ToListAsync();

@@ -108,7 +108,7 @@ namespace PelvoTor.Services
         /// <summary>
         /// Pomocnicza metoda - pobiera rok i numer tygodnia według bieżącej kultury
         /// </summary>
-        private (int year, int weekNumber) GetWeekOfYear(DateTime date)
+        private (int Year, int Week) GetWeekOfYear(DateTime date)
         {
             var cal = CultureInfo.CurrentCulture;
             var weekNumber = cal.Calendar.GetWeekOfYear(date, cal.DateTimeFormat.CalendarWeekRule, cal.DateTimeFormat.FirstDayOfWeek);

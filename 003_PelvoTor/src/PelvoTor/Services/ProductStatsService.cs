@@ -249,8 +249,8 @@ public class ProductStatsService
                 i.Sku,
                 i.Ean,
                 (double)i.Quantity,
-                i.Product!.CategoryJson,
-                i.Product!.SubcategoryJson))
+                i.Product!.Category,
+                i.Product!.Subcategory))
             .ToListAsync();
 
         Func<PendingRow, string?> distinctKey = grouping switch

@@ -121,7 +121,7 @@ namespace PelvoTor.Components.Pages
             if (DemoSettings.Enabled)
             {
                 sellasistShipments = DemoDataHostedService.DemoShippingMethods
-                    .Select(m => new SellasistShippingMethod { Id = m.Id, Title = m.Title })
+                    .Select(m => new SellasistShippingMethod { Id = m.Id, Title = m.Name })
                     .ToList();
             }
         }
@@ -733,8 +733,8 @@ namespace PelvoTor.Components.Pages
             isLoadingShipments = true;
             try
             {
-                await InspigoERPConnector.Shared.Sellasist.SellasistApi.InitializeAsync();
-                var result = await InspigoERPConnector.Shared.Sellasist.SellasistApi.GetShippingMethods();
+                await SellasistApi.InitializeAsync();
+                var result = await SellasistApi.GetShippingMethods();
                 sellasistShipments = result ?? new List<InspigoERPConnector.Shared.Sellasist.Models.SellasistShippingMethod>();
             }
             catch (Exception ex)

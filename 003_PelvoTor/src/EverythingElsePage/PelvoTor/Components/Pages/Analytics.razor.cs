@@ -19,7 +19,7 @@ namespace PelvoTor.Components.Pages
             if (shouldRenderCharts)
             {
                 shouldRenderCharts = false;
-                await RenderCharts();
+                await RenderChartsAsync();
             }
         }
 

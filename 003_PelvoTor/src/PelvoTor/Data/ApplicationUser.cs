@@ -1,0 +1,7 @@
+using Microsoft.AspNetCore.Identity;
+
+namespace PelvoTor.Data;
+
+public class ApplicationUser : IdentityUser
+{
+}
