@@ -4,7 +4,11 @@ using PelvoTor.Services;
 
 namespace PelvoTor.Tests;
 
-public sealed class DemoModeTests(DemoPelvoTorApp app) : IClassFixture<DemoPelvoTorApp>
+[CollectionDefinition("demo")]
+public sealed class DemoCollection : ICollectionFixture<DemoPelvoTorApp>;
+
+[Collection("demo")]
+public sealed class DemoModeTests(DemoPelvoTorApp app)
 {
     [Fact]
     public async Task DemoDataFillsTodaysKpis()

@@ -38,6 +38,7 @@ public class Program
 
         var builder = WebApplication.CreateBuilder(args);
         builder.Host.UseWindowsService();
+        builder.WebHost.UseStaticWebAssets(); // _framework i _content/* także poza środowiskiem Development
         if (string.IsNullOrEmpty(builder.Configuration[WebHostDefaults.ServerUrlsKey]))
             builder.WebHost.UseUrls($"http://localhost:{GuardConfig.Load(AppState.GuardConfigPath).AppPort}");
 

@@ -1,0 +1,87 @@
+using System.Text.Json;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using PelvoTor.Components.Pages;
+using PelvoTor.Services;
+
+namespace PelvoTor.Tests;
+
+/// <summary>The C# side of the pages' JavaScript calls, on the demo data, with the app's own services.</summary>
+[Collection("demo")]
+public sealed class PageScriptTests(DemoPelvoTorApp app) : IDisposable
+{
+    private readonly IServiceScope _scope = app.Services.CreateScope();
+    private readonly BunitContext _ctx = new();
+
+    private BunitContext Context()
+    {
+        _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        _ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
+        return _ctx;
+    }
+
+    public void Dispose()
+    {
+        _ctx.Dispose();
+        _scope.Dispose();
+    }
+
+    private static string Json(object? value) => JsonSerializer.Serialize(value);
+
+    private static List<JSRuntimeInvocation> Calls(BunitContext ctx, string identifier)
+        => ctx.JSInterop.Invocations.Where(i => i.Identifier == identifier).ToList();
+
+    // Pages call JS in OnAfterRenderAsync, after their last render: poll the recorded calls.
+    private static async Task<List<JSRuntimeInvocation>> CallsAsync(BunitContext ctx, string identifier, int count = 1)
+    {
+        for (var i = 0; i < 200 && Calls(ctx, identifier).Count < count; i++) await Task.Delay(100);
+        return Calls(ctx, identifier);
+    }
+
+    [Fact]
+    public async Task HomeDrawsItsChartsWithTheDaysData()
+    {
+        var ctx = Context();
+
+        var home = ctx.Render<Home>();
+
+        Assert.Equal(2, (await CallsAsync(ctx, "renderChart", 2)).Count);
+        var expected = await _scope.ServiceProvider.GetRequiredService<OrderStatisticsService>()
+            .GetHomeDataAsync(DateTime.Today.AddDays(-1), DateTime.Today);
+        var collecting = Calls(ctx, "renderChart").Single(i => (string)i.Arguments[0]! == "collectingChart");
+        var data = Json(collecting.Arguments[1]);
+        Assert.Contains($"\"labels\":{Json(expected.CollectingChartData.Labels)}", data);
+        Assert.Contains($"\"data\":{Json(expected.CollectingChartData.Data)}", data);
+        Assert.NotEmpty(expected.CollectingChartData.Data);
+        Assert.Equal("hourlyActivityChart", Calls(ctx, "renderLineChart").Single().Arguments[0]);
+    }
+
+    [Fact]
+    public async Task AnalyticsDrawsComparisonChartsAfterFetchingData()
+    {
+        var ctx = Context();
+        var analytics = ctx.Render<Analytics>();
+
+        await analytics.FindAll("button").First(b => b.TextContent.Contains("Pobierz dane")).ClickAsync(new());
+
+        await CallsAsync(ctx, "renderLineChart", 5); // 3 trend charts, then the two comparisons
+        var canvases = ctx.JSInterop.Invocations.Select(i => i.Arguments[0]).ToList();
+        Assert.Contains("collectorComparisonChart", canvases);
+        Assert.Contains("packerComparisonChart", canvases);
+    }
+
+    [Fact]
+    public async Task ExcelExportDownloadsAWorkbook()
+    {
+        var ctx = Context();
+        var home = ctx.Render<Home>();
+
+        Assert.NotEmpty(await CallsAsync(ctx, "renderChart"));
+        await home.FindAll("button").First(b => b.TextContent.Contains("Eksportuj do Excel")).ClickAsync(new());
+
+        var download = Assert.Single(await CallsAsync(ctx, "downloadFile"));
+        Assert.EndsWith(".xlsx", (string)download.Arguments[0]!);
+        var bytes = Assert.IsType<byte[]>(download.Arguments[2]);
+        Assert.Equal("PK"u8.ToArray(), bytes[..2]);
+    }
+}
