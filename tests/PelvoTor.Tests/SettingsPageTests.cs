@@ -1,4 +1,6 @@
+using System.Text.Json;
 using Bunit;
+using InspigoERPConnector.Shared.Sellasist.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -11,36 +13,61 @@ using PelvoTor.Data;
 
 namespace PelvoTor.Tests;
 
-/// <summary>The app with its licence panel URL pointed at a refusing panel that the test serves on 127.0.0.1.</summary>
-public sealed class SettingsApp : PelvoTorApp
+/// <summary>
+/// The app, with SELLASIST_API_URL and its licence panel URL pointed at answers that the test serves on 127.0.0.1:
+/// statuses, orders, products and the journal as Sellasist serves them, and a licence panel that refuses.
+/// </summary>
+public sealed class PanelApp : PelvoTorApp
 {
+    public const string ApiKey = "klucz-testowy";
     public readonly WebApplication Panel;
+    public readonly Dictionary<long, object> Orders = new();
+    public List<object> Products = new();
+    public List<SellasistLog> Journal = new();
 
-    public SettingsApp()
+    public PanelApp()
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
         Panel = builder.Build();
-        Panel.MapGet("/api/v1/statuses", (HttpContext ctx) => ctx.Request.Headers["apiKey"] == "klucz-testowy"
-            ? Results.Json(new[] { new { name = "Nowe" }, new { name = "ZEBRANE" }, new { name = "Spakowane" } })
-            : Results.Unauthorized());
+        var api = Panel.MapGroup("/api/v1").AddEndpointFilter(async (ctx, next) =>
+            ctx.HttpContext.Request.Headers["apiKey"] == ApiKey ? await next(ctx) : Results.Unauthorized());
+        api.MapGet("/statuses", () => new[] { new { name = "Nowe" }, new { name = "ZEBRANE" }, new { name = "Spakowane" } });
+        api.MapGet("/orders/{id:long}", (long id) => Orders.TryGetValue(id, out var order) ? Results.Json(order) : Results.NotFound());
+        api.MapGet("/products", (int offset, int limit) => Products.Skip(offset).Take(limit));
+        api.MapGet("/orders_logs", (DateTime date_from, DateTime date_to, int offset, int limit) =>
+            Journal.Where(l => l.Date >= date_from && l.Date <= date_to).Skip(offset).Take(limit));
         Panel.MapGet("/check", () => Results.Json(new { status = 0, message = "Nie znaleziono klucza." }, statusCode: 404));
         Panel.StartAsync().GetAwaiter().GetResult();
         Url = Panel.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        Environment.SetEnvironmentVariable("SELLASIST_API_URL", Url);
     }
 
     public string Url { get; }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("License:BaseUrl", Url);
 
+    public async Task<AppSettings> ResetSettingsAsync(Action<AppSettings> change)
+    {
+        await using var db = await Services.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync();
+        db.AppSettings.RemoveRange(db.AppSettings);
+        var settings = new AppSettings { SellasistApiKey = ApiKey, SellasistPanelName = "magazyn" };
+        change(settings);
+        db.AppSettings.Add(settings);
+        await db.SaveChangesAsync();
+        return settings;
+    }
+
     public override async ValueTask DisposeAsync()
     {
+        Environment.SetEnvironmentVariable("SELLASIST_API_URL", null);
         await base.DisposeAsync();
         await Panel.DisposeAsync();
     }
 }
 
-public sealed class SettingsPageTests(SettingsApp app) : IClassFixture<SettingsApp>, IDisposable
+public sealed class SettingsPageTests(PanelApp app) : IClassFixture<PanelApp>, IDisposable
 {
     private readonly IServiceScope _scope = app.Services.CreateScope();
     private readonly BunitContext _ctx = new();
@@ -64,24 +91,13 @@ public sealed class SettingsPageTests(SettingsApp app) : IClassFixture<SettingsA
         return await db.AppSettings.AsNoTracking().SingleAsync();
     }
 
-    private async Task<AppSettings> ResetSettingsAsync(Action<AppSettings> change)
-    {
-        await using var db = await app.Services.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync();
-        db.AppSettings.RemoveRange(db.AppSettings);
-        var settings = new AppSettings();
-        change(settings);
-        db.AppSettings.Add(settings);
-        await db.SaveChangesAsync();
-        return settings;
-    }
-
     private static async Task Click(IRenderedComponent<Settings> page, string text)
         => await page.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new());
 
     [Fact]
     public async Task PageShowsTheSavedSettings()
     {
-        await ResetSettingsAsync(s => { s.SellasistPanelName = "magazyn-abc"; s.LicenseKey = "klucz-123"; s.CourierOverdueDays = 5; });
+        await app.ResetSettingsAsync(s => { s.SellasistApiKey = ""; s.SellasistPanelName = "magazyn-abc"; s.LicenseKey = "klucz-123"; s.CourierOverdueDays = 5; });
 
         var page = Render();
 
@@ -93,39 +109,31 @@ public sealed class SettingsPageTests(SettingsApp app) : IClassFixture<SettingsA
     [Fact]
     public async Task ConnectionTestLoadsStatusesAndSavingPersistsTheChoice()
     {
-        Environment.SetEnvironmentVariable("SELLASIST_API_URL", app.Url);
-        try
-        {
-            await ResetSettingsAsync(s => { s.SellasistApiKey = ""; s.SellasistPanelName = "magazyn"; });
-            var page = Render();
+        await app.ResetSettingsAsync(s => s.SellasistApiKey = "");
+        var page = Render();
 
-            await Click(page, "Testuj połączenie");
-            Assert.Contains("Klucz API nie może być pusty", page.Markup);
+        await Click(page, "Testuj połączenie");
+        Assert.Contains("Klucz API nie może być pusty", page.Markup);
 
-            await page.Find("#apiKey").ChangeAsync(new() { Value = "klucz-testowy" });
-            await Click(page, "Testuj połączenie");
-            await page.WaitForAssertionAsync(() => Assert.Contains("Połączenie udane! Pobrano 3 statusów.", page.Markup));
+        await page.Find("#apiKey").ChangeAsync(new() { Value = PanelApp.ApiKey });
+        await Click(page, "Testuj połączenie");
+        await page.WaitForAssertionAsync(() => Assert.Contains("Połączenie udane! Pobrano 3 statusów.", page.Markup));
 
-            await page.Find("#collect-ZEBRANE").ChangeAsync(new() { Value = true });
-            await page.Find("#showCourier").ChangeAsync(new() { Value = true });
-            await Click(page, "Zapisz");
-            await page.WaitForAssertionAsync(() => Assert.Contains("Ustawienia zostały zapisane pomyślnie!", page.Markup));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("SELLASIST_API_URL", null);
-        }
+        await page.Find("#collect-ZEBRANE").ChangeAsync(new() { Value = true });
+        await page.Find("#showCourier").ChangeAsync(new() { Value = true });
+        await Click(page, "Zapisz");
+        await page.WaitForAssertionAsync(() => Assert.Contains("Ustawienia zostały zapisane pomyślnie!", page.Markup));
 
         var saved = await SavedSettingsAsync();
         Assert.Equal(["ZEBRANE"], saved.CollectingFinishedStatuses);
         Assert.True(saved.ShowCourierStats);
-        Assert.Equal("klucz-testowy", saved.SellasistApiKey);
+        Assert.Equal(PanelApp.ApiKey, saved.SellasistApiKey);
     }
 
     [Fact]
     public async Task LicenceCheckShowsThePanelsRefusal()
     {
-        await ResetSettingsAsync(s => s.LicenseKey = "3F2504E0-4F89-11D3-9A0C-0305E82C3301");
+        await app.ResetSettingsAsync(s => { s.SellasistApiKey = ""; s.LicenseKey = "3F2504E0-4F89-11D3-9A0C-0305E82C3301"; });
         var page = Render();
 
         await Click(page, "Sprawdź licencję");
@@ -136,7 +144,7 @@ public sealed class SettingsPageTests(SettingsApp app) : IClassFixture<SettingsA
     [Fact]
     public async Task CourierGroupWithItsScheduleIsSavedAndListed()
     {
-        await ResetSettingsAsync(_ => { });
+        await app.ResetSettingsAsync(s => s.SellasistApiKey = ""); // bez automatycznego wczytania statusów
         var page = Render();
 
         await Click(page, "Dodaj grupę kurierów");
@@ -154,7 +162,7 @@ public sealed class SettingsPageTests(SettingsApp app) : IClassFixture<SettingsA
     [Fact]
     public async Task RateChangeWithANoteAddsAHistoryRow()
     {
-        await ResetSettingsAsync(_ => { });
+        await app.ResetSettingsAsync(s => s.SellasistApiKey = ""); // bez automatycznego wczytania statusów
         var page = Render();
 
         await page.Find("#normP").ChangeAsync(new() { Value = "42" });
