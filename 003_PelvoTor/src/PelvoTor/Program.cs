@@ -101,6 +101,8 @@ public class Program
         builder.Services.AddHostedService<SellasistJournalHostedService>();
         builder.Services.AddHostedService<DemoDataHostedService>();
         builder.Services.AddHostedService<ProductMinutesCacheHostedService>();
+        if (Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService())
+            builder.Services.AddHostedService<ServiceUpdateHostedService>();
 
         var app = builder.Build();
         InitializeDatabaseAsync(app).GetAwaiter().GetResult();
