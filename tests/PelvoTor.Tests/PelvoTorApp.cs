@@ -11,12 +11,19 @@ public class PelvoTorApp : WebApplicationFactory<Program>
 {
     public const string AdminPassword = "Test-Admin-123!";
     public static readonly string DataDir = Path.Combine(Path.GetTempPath(), "pelvotor-tests-" + Guid.NewGuid().ToString("N"));
+    /// <summary>AppState.ExeDir: the installation folder that the Guard's updater writes to.</summary>
+    public static readonly string InstallDir = Directory.CreateTempSubdirectory("pelvotor-install-").FullName;
 
     [ModuleInitializer]
     internal static void UseTemporaryDataDir()
     {
         Environment.SetEnvironmentVariable("PELVOTOR_DATA_DIR", DataDir);
         Environment.SetEnvironmentVariable(Program.InitialAdminPasswordKey, AdminPassword);
+        // AppState reads its ExeDir once; point it at a temporary installation, then give the runtime its own base directory back.
+        var baseDirectory = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", InstallDir + Path.DirectorySeparatorChar);
+        _ = PelvoTor.Guard.AppState.ExeDir;
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
     }
 
     public HttpClient Browser() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });

@@ -422,7 +422,7 @@ public sealed class GuardWorker : IDisposable
                         && ShouldApplyNow(r.ForceUpdate, isInitialIteration, cfg.ServiceUpdateCheckHour, cfg.ServiceUpdateCheckMinute))
                     {
                         // Tryb usługi: Guard nie aplikuje aktualizacji; paczka zostaje pobrana na później.
-                        Logger.Log("GuardWorker.AutoApply", $"tryb uslugi: Guard NIE aplikuje Web {r.LatestVersion} (usluga aktualizuje sie sama — TODO). Paczka prefetchowana, czeka.");
+                        Logger.Log("GuardWorker.AutoApply", $"tryb uslugi: Guard NIE aplikuje Web {r.LatestVersion} (usluga aktualizuje sie sama w nocnym oknie). Paczka prefetchowana, czeka.");
                     }
                     else if (Type == InstallType.GuardLaunched
                         && ShouldApplyNow(r.ForceUpdate, isInitialIteration, cfg.ServiceUpdateCheckHour, cfg.ServiceUpdateCheckMinute))
