@@ -33,6 +33,18 @@ public sealed class WebAppTests(PelvoTorApp app) : IClassFixture<PelvoTorApp>
         Assert.Equal("http://localhost/", foreign.Headers.Location!.ToString());
     }
 
+    [Fact]
+    public async Task LogBrowserIsAnInteractivePageForAdmins()
+    {
+        var client = app.Browser();
+        await PelvoTorApp.LogInAsync(client, "admin", PelvoTorApp.AdminPassword);
+
+        var html = await client.GetStringAsync("/admin/logi");
+
+        Assert.Contains("Logi aplikacji", html);
+        Assert.Contains("<!--Blazor:{\"type\":\"server\"", html); // LogBrowserPage with MidaDex:InteractiveServer
+    }
+
     [Theory]
     [InlineData("Zle-Haslo-1!", "Nieprawidłowa nazwa użytkownika lub hasło.")]
     [InlineData("", "Podaj nazwę użytkownika i hasło.")]
