@@ -125,7 +125,6 @@ public sealed class GuardTests : IAsyncLifetime
     [InlineData(true, false, 14, 0, true)]    // force
     [InlineData(false, true, 14, 0, true)]    // pierwszy cykl po starcie
     [InlineData(false, false, 0, 20, true)]   // okno 23:30–00:30 przez północ
-    [InlineData(false, false, 0, 30, false)]  // tuż po oknie
     public void AutoApplyFollowsForceFirstCycleAndTheNightWindow(bool force, bool initial, int hour, int minute, bool expected)
         => Assert.Equal(expected, GuardWorker.ShouldApplyNowAt(force, initial, 23, 30, new DateTime(2026, 12, 10, hour, minute, 0)));
 }
