@@ -174,4 +174,25 @@ public sealed class SettingsPageTests(PanelApp app) : IClassFixture<PanelApp>, I
         await using var db = await app.Services.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync();
         Assert.Contains(await db.BonusRateHistories.ToListAsync(), r => r.NormaPickingZamH == 42 && r.Note == "Nowa norma od grudnia");
     }
+
+    [Fact]
+    public async Task RateEntryDeleteIsOfferedWhileTheHistoryHoldsMoreThanOne()
+    {
+        await app.ResetSettingsAsync(s => s.SellasistApiKey = "");
+        await using (var db = await app.Services.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync())
+        {
+            db.BonusRateHistories.RemoveRange(db.BonusRateHistories);
+            db.BonusRateHistories.Add(new BonusRateHistory { EffectiveFrom = new DateTime(2000, 1, 1), EffectiveTo = new DateTime(2026, 11, 30), Note = "stare" });
+            db.BonusRateHistories.Add(new BonusRateHistory { EffectiveFrom = new DateTime(2026, 12, 1), Note = "grudzień" });
+            await db.SaveChangesAsync();
+        }
+        var page = Render();
+        await page.WaitForAssertionAsync(() => Assert.Equal(2, page.FindAll("#sec-rates button").Count(b => b.TextContent == "Usuń")));
+
+        await page.FindAll("#sec-rates tr").First(r => r.TextContent.Contains("stare")).QuerySelectorAll("button").Single(b => b.TextContent == "Usuń").ClickAsync(new());
+
+        await page.WaitForAssertionAsync(() => Assert.DoesNotContain("stare", page.Find("#sec-rates table").TextContent));
+        Assert.Contains("grudzień", page.Find("#sec-rates table").TextContent);
+        Assert.DoesNotContain(page.FindAll("#sec-rates button"), b => b.TextContent == "Usuń");
+    }
 }
