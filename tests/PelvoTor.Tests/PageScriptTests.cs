@@ -6,7 +6,7 @@ using PelvoTor.Services;
 
 namespace PelvoTor.Tests;
 
-/// <summary>The C# side of the pages' JavaScript calls, on the demo data, with the app's own services.</summary>
+/// <summary>The C# side of the pages' JavaScript calls and the TV screen, on the demo data, with the app's own services.</summary>
 [Collection("demo")]
 public sealed class PageScriptTests(DemoPelvoTorApp app) : IDisposable
 {
@@ -83,5 +83,25 @@ public sealed class PageScriptTests(DemoPelvoTorApp app) : IDisposable
         Assert.EndsWith(".xlsx", (string)download.Arguments[0]!);
         var bytes = Assert.IsType<byte[]>(download.Arguments[2]);
         Assert.Equal("PK"u8.ToArray(), bytes[..2]);
+    }
+
+    [Fact]
+    public async Task TvChartSlideDrawsBarsThatTheStylesheetPlacesAndThemes()
+    {
+        var tv = Context().Render<TvMode>();
+
+        await tv.WaitForAssertionAsync(() => Assert.NotEmpty(tv.FindAll(".tv-bar")), TimeSpan.FromSeconds(30));
+        Assert.All(tv.FindAll(".tv-bar"), b => Assert.Matches(@"^height: \d+(\.\d+)?%$", b.GetAttribute("style")));
+        Assert.Single(tv.FindAll(".tv-norm-line"));
+        var css = await app.CreateClient().GetStringAsync("/css/app.css");
+        foreach (var cls in new[] { "tv-root", "tv-plot", "tv-gridline", "tv-norm-line", "tv-bars-inner", "tv-bar-col", "tv-bar", "tv-bar-green", "tv-bar-red", "tv-x-labels" })
+            Assert.Matches($@"\.{cls}[\s,{{]", css);
+        Assert.Contains("var(--tv-data-scale", css);
+        Assert.Contains("var(--tv-title-scale", css);
+
+        Assert.Equal("dark", tv.Find(".tv-root").GetAttribute("data-theme"));
+        await tv.FindAll(".tv-theme-toggle").Single(b => b.TextContent == "☀").ClickAsync(new());
+        Assert.Equal("light", tv.Find(".tv-root").GetAttribute("data-theme"));
+        Assert.Contains(".tv-root[data-theme=\"light\"]", css);
     }
 }
