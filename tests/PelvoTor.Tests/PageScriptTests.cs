@@ -2,6 +2,7 @@ using System.Text.Json;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using PelvoTor.Components.Pages;
+using PelvoTor.Data;
 using PelvoTor.Services;
 
 namespace PelvoTor.Tests;
@@ -103,5 +104,29 @@ public sealed class PageScriptTests(DemoPelvoTorApp app) : IDisposable
         await tv.FindAll(".tv-theme-toggle").Single(b => b.TextContent == "☀").ClickAsync(new());
         Assert.Equal("light", tv.Find(".tv-root").GetAttribute("data-theme"));
         Assert.Contains(".tv-root[data-theme=\"light\"]", css);
+    }
+
+    [Fact]
+    public async Task KpiCalendarColoursDaysByTheNormAndTheBonusAsItsLegendSays()
+    {
+        var kpi = Context().Render<KpiCalendar>();
+        await kpi.FindAll("button").Single(b => b.TextContent.Trim() == "Wczytaj").ClickAsync(new());
+        await kpi.WaitForAssertionAsync(() => Assert.NotEmpty(kpi.FindAll(".kpi-cell.cell-red")), TimeSpan.FromSeconds(30));
+
+        var norm = (double)_scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().AppSettings.First().NormaPickingZamH;
+        double Value(AngleSharp.Dom.IElement cell) => double.Parse(cell.QuerySelector(".kpi-value")!.TextContent.Replace(" zł", ""));
+        Assert.All(kpi.FindAll(".kpi-cell.cell-green"), c => Assert.True(Value(c) >= norm));
+        Assert.All(kpi.FindAll(".kpi-cell.cell-red"), c => Assert.True(Value(c) <= norm)); // shown rounded to 0.1
+        Assert.Equal("P001", kpi.Find(".sticky-col .worker-id").TextContent);
+
+        await kpi.FindAll("button").Single(b => b.TextContent.Contains("Premia")).ClickAsync(new());
+        Assert.Empty(kpi.FindAll(".kpi-cell.cell-red"));
+        Assert.All(kpi.FindAll(".kpi-cell.cell-green"), c => Assert.True(Value(c) > 0));
+        Assert.All(kpi.FindAll(".kpi-cell.cell-neutral"), c => Assert.Equal(0, Value(c)));
+        Assert.NotEmpty(kpi.FindAll(".kpi-cell.cell-neutral"));
+
+        var css = await app.CreateClient().GetStringAsync("/css/app.css");
+        foreach (var rule in new[] { ".kpi-cell.cell-green", ".kpi-cell.cell-red", ".kpi-cell.cell-neutral", ".worker-id", ".sticky-col" })
+            Assert.Contains(rule + " {", css);
     }
 }
