@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Bunit;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvoTor.Components.Pages;
 using PelvoTor.Data;
@@ -109,11 +110,19 @@ public sealed class PageScriptTests(DemoPelvoTorApp app) : IDisposable
     [Fact]
     public async Task KpiCalendarColoursDaysByTheNormAndTheBonusAsItsLegendSays()
     {
+        const double norm = 35;
+        // The day's norm comes from the rate history, else from the settings; other tests change both in the shared database.
+        await using (var db = await app.Services.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync())
+        {
+            db.BonusRateHistories.RemoveRange(db.BonusRateHistories);
+            var settings = await db.AppSettings.FirstAsync();
+            (settings.ShowNormsAndBonuses, settings.NormaPickingZamH, settings.PickingBonusPerOrder) = (true, (decimal)norm, 0.10m);
+            await db.SaveChangesAsync();
+        }
         var kpi = Context().Render<KpiCalendar>();
         await kpi.FindAll("button").Single(b => b.TextContent.Trim() == "Wczytaj").ClickAsync(new());
         await kpi.WaitForAssertionAsync(() => Assert.NotEmpty(kpi.FindAll(".kpi-cell.cell-red")), TimeSpan.FromSeconds(30));
 
-        var norm = (double)_scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().AppSettings.First().NormaPickingZamH;
         double Value(AngleSharp.Dom.IElement cell) => double.Parse(cell.QuerySelector(".kpi-value")!.TextContent.Replace(" zł", ""));
         Assert.All(kpi.FindAll(".kpi-cell.cell-green"), c => Assert.True(Value(c) >= norm));
         Assert.All(kpi.FindAll(".kpi-cell.cell-red"), c => Assert.True(Value(c) <= norm)); // shown rounded to 0.1
