@@ -125,7 +125,7 @@ public static class UpdateApplier
     public static async Task<UpdateApplyResult> ApplyAsync(
         string downloadUrl, InstallType type,
         IProgress<Progress>? progress = null, CancellationToken ct = default)
-        => await ApplyAsync(downloadUrl, type, version: "unknown", progress, ct).ConfigureAwait(false);
+        => await ApplyAsync(downloadUrl, type, version: downloadUrl, progress, ct).ConfigureAwait(false);
 
     public static async Task<UpdateApplyResult> ApplyAsync(
         string downloadUrl, InstallType type, string version,
@@ -152,6 +152,7 @@ public static class UpdateApplier
         if (!File.Exists(ZipPath))
             return UpdateApplyResult.Failure("Brak pobranej paczki — uruchom najpierw pobranie.", 0, 0);
 
+        var stopped = false;
         try
         {
             // Oznacz ten proces aktualizacji jako "w toku" — fallback na wypadek,
@@ -167,6 +168,7 @@ public static class UpdateApplier
             PackageValidation.ValidateApplicationDirectory(ExtractDir);
 
             progress?.Report(new Progress("Zatrzymywanie usługi...", 0.62, null));
+            stopped = true;
             await StopActiveAsync(type, ct).ConfigureAwait(false);
 
             progress?.Report(new Progress("Kopiowanie plików...", 0.70, null));
@@ -175,6 +177,7 @@ public static class UpdateApplier
 
             progress?.Report(new Progress("Uruchamianie usługi...", 0.92, null));
             var startMsg = await StartActiveAsync(type, ct).ConfigureAwait(false);
+            stopped = false;
 
             progress?.Report(new Progress("Sprzątanie...", 0.97, null));
             if (failures.Count == 0 && !startMsg.Contains("nie powiódł się", StringComparison.OrdinalIgnoreCase))
@@ -197,11 +200,13 @@ public static class UpdateApplier
         }
         catch (OperationCanceledException)
         {
+            if (stopped) await StartActiveAsync(type, CancellationToken.None).ConfigureAwait(false);
             return UpdateApplyResult.Failure("Aktualizacja anulowana.", 0, 0);
         }
         catch (Exception ex)
         {
             Logger.Log("UpdateApplier.Apply", ex);
+            if (stopped) await StartActiveAsync(type, CancellationToken.None).ConfigureAwait(false);
             return UpdateApplyResult.Failure("Aktualizacja nie powiodła się: " + ex.Message, 0, 0);
         }
     }
