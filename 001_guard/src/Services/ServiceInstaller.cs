@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.ComponentModel;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using PelvoTor.Guard.Helpers;
@@ -62,7 +64,6 @@ public static class ServiceInstaller
         {
             var account = NormalizeAccount(opts.UserAccount!);
             args.Append($" obj= \"{EscapeArg(account)}\"");
-            args.Append($" password= \"{EscapeArg(opts.Password ?? "")}\"");
         }
         else
         {
@@ -71,6 +72,16 @@ public static class ServiceInstaller
         var (exit, stderr) = RunSc(args.ToString());
         if (exit != 0)
             return ServiceInstallResult.Failure($"sc create błąd (kod {exit}):\n{stderr}");
+
+        if (opts.Logon == ServiceLogon.User)
+        {
+            var err = SetServicePassword(opts.ServiceName, NormalizeAccount(opts.UserAccount!), opts.Password ?? "");
+            if (err != 0)
+            {
+                RunSc($"delete \"{opts.ServiceName}\"");
+                return ServiceInstallResult.Failure($"Nie udało się ustawić hasła konta usługi: {new Win32Exception(err).Message}");
+            }
+        }
 
         if (!string.IsNullOrWhiteSpace(opts.Description))
             RunSc($"description \"{opts.ServiceName}\" \"{opts.Description.Replace("\"", "")}\"");
@@ -122,6 +133,40 @@ public static class ServiceInstaller
     /// <summary>Aktualne konto wywołujące Guard.exe — używane jako domyślne konto usługi.</summary>
     public static string CurrentUserNTAccount =>
         WindowsIdentity.GetCurrent().Name;
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern IntPtr OpenSCManagerW(string? machineName, string? databaseName, uint access);
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern IntPtr OpenServiceW(IntPtr scm, string serviceName, uint access);
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool ChangeServiceConfigW(IntPtr service, uint serviceType, uint startType,
+        uint errorControl, string? binaryPath, string? loadOrderGroup, IntPtr tagId, string? dependencies,
+        string? serviceStartName, string? password, string? displayName);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool CloseServiceHandle(IntPtr handle);
+
+    /// <summary>Ustawia hasło konta usługi przez SCM (bez wiersza poleceń). Zwraca 0 lub kod błędu Win32.</summary>
+    private static int SetServicePassword(string serviceName, string account, string password)
+    {
+        const uint NoChange = 0xFFFFFFFF;
+        var scm = OpenSCManagerW(null, null, 0x0001);
+        if (scm == IntPtr.Zero) return Marshal.GetLastWin32Error();
+        try
+        {
+            var svc = OpenServiceW(scm, serviceName, 0x0002);
+            if (svc == IntPtr.Zero) return Marshal.GetLastWin32Error();
+            try
+            {
+                return ChangeServiceConfigW(svc, NoChange, NoChange, NoChange, null, null, IntPtr.Zero,
+                    null, account, password, null) ? 0 : Marshal.GetLastWin32Error();
+            }
+            finally { CloseServiceHandle(svc); }
+        }
+        finally { CloseServiceHandle(scm); }
+    }
 
     private static (int exit, string stderr) RunSc(string args)
     {
