@@ -464,7 +464,7 @@ public sealed class GuardWorker : IDisposable
                             Logger.Log("GuardWorker.GuardSelfSwap", "Environment.Exit(0) — oddaje exe swap.cmd.");
                             Environment.Exit(0);
                         }
-                        break;
+                        Logger.Log("GuardWorker.GuardSelfSwap", "swap Guarda nie wystartowal — petla aktualizacji dziala dalej.");
                     }
                 }
             }
