@@ -32,8 +32,17 @@ public partial class UpdateProgressWindow : Window
 
         var task = Task.Run(async () =>
         {
-            result = await UpdateApplier.ApplyAsync(downloadUrl, type, progress, w._cts.Token);
-            w.Dispatcher.Invoke(() => w.OnFinished(result));
+            UpdateApplyResult r;
+            try
+            {
+                r = await UpdateApplier.ApplyAsync(downloadUrl, type, progress, w._cts.Token);
+            }
+            catch (Exception ex)
+            {
+                r = UpdateApplyResult.Failure(ex.Message, 0, 0);
+            }
+            result = r;
+            w.Dispatcher.Invoke(() => w.OnFinished(r));
         });
 
         // Modal — Show+await pattern
