@@ -36,6 +36,7 @@ namespace PelvoTor.Components.Pages
         private BonusRateHistory? selectedRates;
         private bool isPeriodSummary;
 
+        private readonly SemaphoreSlim loadLock = new(1, 1);
         private List<BonusRateHistory> rateHistory = new();
         private DateTime startDate = DateTime.Today.AddDays(-13);
         private DateTime endDate = DateTime.Today;
@@ -811,6 +812,7 @@ namespace PelvoTor.Components.Pages
             if (startDate > endDate)
                 return;
 
+            await loadLock.WaitAsync();
             isLoading = true;
             try
             {
@@ -825,6 +827,7 @@ namespace PelvoTor.Components.Pages
             finally
             {
                 isLoading = false;
+                loadLock.Release();
             }
         }
 
