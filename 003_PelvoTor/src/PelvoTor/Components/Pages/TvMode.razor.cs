@@ -53,6 +53,7 @@ public partial class TvMode : ComponentBase, IDisposable
     private Timer? slideTimer;
     private string theme = "dark";
     private bool _refreshing = false;
+    private readonly SemaphoreSlim _dbGate = new(1, 1);
 
     // Przełączniki z ustawień, od których zależy lista slajdów.
     private bool normsOn;
@@ -337,13 +338,25 @@ public partial class TvMode : ComponentBase, IDisposable
             _refreshing = true;
             try
             {
-                // Re-pobierz ustawienia ORAZ dane w każdym cyklu 60 s: użytkownik mógł
-                // zmienić toggle (np. ShowNormsAndBonuses) już po wejściu w tryb TV —
-                // samo ponowne RefreshData bez ustawień nie wykryłoby zmiany.
-                settings = await DbContext.AppSettings.AsNoTracking().FirstOrDefaultAsync();
-                rateHistory = await RateHistoryService.GetHistoryAsync();
-                await RefreshData();
-                await InvokeAsync(StateHasChanged);
+                await InvokeAsync(async () =>
+                {
+                    await _dbGate.WaitAsync();
+                    try
+                    {
+                        // Re-pobierz ustawienia ORAZ dane w każdym cyklu 60 s: użytkownik mógł
+                        // zmienić toggle (np. ShowNormsAndBonuses) już po wejściu w tryb TV —
+                        // samo ponowne RefreshData bez ustawień nie wykryłoby zmiany.
+                        settings = await DbContext.AppSettings.AsNoTracking().FirstOrDefaultAsync();
+                        rateHistory = await RateHistoryService.GetHistoryAsync();
+                    }
+                    finally { _dbGate.Release(); }
+                    await RefreshData();
+                    StateHasChanged();
+                });
+            }
+            catch
+            {
+                // odczyt nieudany → kolejna próba w następnym cyklu
             }
             finally { _refreshing = false; }
         }, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
@@ -666,6 +679,9 @@ public partial class TvMode : ComponentBase, IDisposable
     {
         if (settings is null) return;
 
+        await _dbGate.WaitAsync();
+        try
+        {
         normsOn = settings.ShowNormsAndBonuses;
         workloadOn = settings.PackerWorkloadEnabled;
         groupsOn = settings.ProductGroupsEnabled;
@@ -763,6 +779,8 @@ public partial class TvMode : ComponentBase, IDisposable
         }
 
         RebuildDerivedState();
+        }
+        finally { _dbGate.Release(); }
     }
 
     // ── Derived state ──
