@@ -34,7 +34,11 @@ namespace PelvoTor.Components
                         __builder3.OpenComponent<global::Microsoft.AspNetCore.Components.LayoutView>(7);
                         __builder3.AddComponentParameter(8, "Layout", typeof(global::PelvoTor.Components.Layout.MainLayout));
                         __builder3.AddAttribute(9, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
-                            __builder4.OpenComponent<global::MidaDex.Components.Pages.LogBrowserPage>(10);
+                            __builder4.OpenComponent(10, routeData.PageType);
+                            foreach (var kvp in routeData.RouteValues)
+                            {
+                                __builder4.AddComponentParameter(11, kvp.Key, kvp.Value);
+                            }
                             __builder4.CloseComponent();
                         }
                         ));
