@@ -9,7 +9,7 @@ namespace PelvoTor.Helpers
     {
         /// <summary>Normalizuje inclusive date range do half-open.</summary>
         public static DayRange Of(DateTime startDate, DateTime endDate) => new(
-            startDate.TimeOfDay == TimeSpan.Zero ? startDate : startDate.Date.AddDays(1),
+            startDate.Date,
             endDate.Date == DateTime.MaxValue.Date ? DateTime.MaxValue : endDate.Date.AddDays(1));
     }
 }
