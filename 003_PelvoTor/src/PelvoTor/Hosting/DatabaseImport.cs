@@ -364,7 +364,7 @@ public static class InstalledInstances
                     using var service = services.OpenSubKey(name);
                     var directory = ExecutableDirectory(service?.GetValue("ImagePath") as string);
                     if (directory is not null)
-                        yield return new InstallationHint(directory, name.Length > 7 ? name[8..] : "", 30);
+                        yield return new InstallationHint(directory, name.Length > 8 ? name[9..] : "", 30);
                 }
         }
         if (Directory.Exists(commonData))
