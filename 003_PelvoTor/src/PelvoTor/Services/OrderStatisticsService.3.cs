@@ -36,7 +36,7 @@ namespace PelvoTor.Services
 
             var firstPeriodAvg = firstPeriod.Average(o => o.CollectingDurationPerOrderSeconds ?? 0);
             var secondPeriodAvg = secondPeriod.Average(o => o.CollectingDurationPerOrderSeconds ?? 0);
-            var improvement = ((firstPeriodAvg - secondPeriodAvg) / firstPeriodAvg) * 100;
+            var improvement = firstPeriodAvg != 0 ? ((firstPeriodAvg - secondPeriodAvg) / firstPeriodAvg) * 100 : 0;
 
             var trendDirection = improvement > 5 ? "↑ Znaczna poprawa" :
                                improvement > 0 ? "↗ Poprawa" :
@@ -84,7 +84,7 @@ namespace PelvoTor.Services
 
             var firstPeriodAvg = firstPeriod.Average(o => o.PackingDurationSeconds ?? 0);
             var secondPeriodAvg = secondPeriod.Average(o => o.PackingDurationSeconds ?? 0);
-            var improvement = ((firstPeriodAvg - secondPeriodAvg) / firstPeriodAvg) * 100;
+            var improvement = firstPeriodAvg != 0 ? ((firstPeriodAvg - secondPeriodAvg) / firstPeriodAvg) * 100 : 0;
 
             var trendDirection = improvement > 5 ? "↑ Znaczna poprawa" :
                                improvement > 0 ? "↗ Poprawa" :
