@@ -206,7 +206,7 @@ public class ProductStatsService
             .CountAsync();
 
         var stats = await GetTopProductsAsync(windowStart, windowEnd.AddDays(-1), grouping,
-            take: 200, pendingOnly: true, includeTrend: false);
+            take: int.MaxValue, pendingOnly: true, includeTrend: false);
 
         return new TodayPickupSummary
         {
@@ -215,7 +215,7 @@ public class ProductStatsService
             DistinctProductCount = stats.Count,
             TotalItems = stats.Sum(p => p.TotalQuantity),
             TotalWeight = stats.Sum(p => p.TotalWeight),
-            Products = stats,
+            Products = stats.Take(200).ToList(),
             WindowStart = windowStart,
             WindowEnd = windowEnd,
         };
