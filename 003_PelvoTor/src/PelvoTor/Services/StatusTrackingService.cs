@@ -96,7 +96,7 @@ public class StatusTrackingService
                     .OrderBy(e => e.ChangedAt)
                     .FirstOrDefault();
 
-                if (exit != null)
+                if (exit != null && !orderLogs.Any(e => e.ToStatus == fromStatus && e.ChangedAt > entry.ChangedAt && e.ChangedAt < exit.ChangedAt))
                 {
                     details.Add(new StatusTransitionDetail
                     {
