@@ -85,7 +85,7 @@ public class UserManagementService
 
         var actor = await _userManager.FindByIdAsync(actorId);
         var actorIsSuperAdmin = actor is not null && await _userManager.IsInRoleAsync(actor, "SuperAdmin");
-        if (!actorIsSuperAdmin && makeAdmin)
+        if (!actorIsSuperAdmin && (makeAdmin || await _userManager.IsInRoleAsync(target, "Admin")))
         {
             return (false, "Tylko SuperAdmin może nadawać rolę Admin.");
         }
