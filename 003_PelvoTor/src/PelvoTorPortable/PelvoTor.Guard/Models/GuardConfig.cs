@@ -36,7 +36,9 @@ public sealed class GuardConfig
     };
 
     /// <summary>Bezpiecznie wczytuje GuardConfig; zwraca domyślny GuardConfig w przypadku błędu.</summary>
-    public static GuardConfig Load(string path)
+    public static GuardConfig Load(string path) => TryLoad(path) ?? new GuardConfig();
+
+    private static GuardConfig? TryLoad(string path)
     {
         try
         {
@@ -47,7 +49,7 @@ public sealed class GuardConfig
         }
         catch
         {
-            return new GuardConfig();
+            return null;
         }
     }
 
@@ -58,11 +60,12 @@ public sealed class GuardConfig
     /// </summary>
     public static GuardConfig EnsureUpdateTimeDrawn(string path)
     {
-        var cfg = Load(path);
+        var loaded = TryLoad(path);
+        var cfg = loaded ?? new GuardConfig();
         var changed = false;
         if (cfg.ServiceUpdateCheckHour is < 0 or > 23) { cfg.ServiceUpdateCheckHour = NightWindowHours[Random.Shared.Next(NightWindowHours.Length)]; changed = true; }
         if (cfg.ServiceUpdateCheckMinute is < 0 or > 59) { cfg.ServiceUpdateCheckMinute = Random.Shared.Next(60); changed = true; }
-        if (changed) { try { cfg.Save(path); } catch { } }
+        if (changed && loaded is not null) { try { cfg.Save(path); } catch { } }
         return cfg;
     }
 
