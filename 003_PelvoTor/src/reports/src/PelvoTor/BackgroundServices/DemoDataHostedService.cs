@@ -818,7 +818,7 @@ public class DemoDataHostedService : IHostedService, IDisposable
         var packingUserId = useWeightedUsers ? SelectWeightedUser() : _demoUserIds[_random.Next(_demoUserIds.Length)];
         var hour = preferredHour ?? SelectWeightedHour();
         var minute = _random.Next(0, 60);
-        var collectingStartTime = date.Date.AddHours(hour).AddMinutes(minute);
+        var collectingStartTime = preferredHour == null ? date : date.Date.AddHours(hour).AddMinutes(minute);
         
         int collectingDuration;
         if (_orderCounter % 100 == 0 || _random.Next(100) == 0)
