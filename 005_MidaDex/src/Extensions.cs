@@ -77,7 +77,6 @@ public static class MidaDexExtensions
                     CREATE INDEX IF NOT EXISTS IX_LogEntries_Timestamp ON LogEntries(Timestamp);
                     CREATE INDEX IF NOT EXISTS IX_LogEntries_Level ON LogEntries(Level);
                     CREATE INDEX IF NOT EXISTS IX_LogEntries_SourceContext ON LogEntries(SourceContext);
-                    CREATE INDEX IF NOT EXISTS IX_LogEntries_LogSource ON LogEntries(LogSource);
                     CREATE TABLE IF NOT EXISTS LogSettings (
                         Id INTEGER PRIMARY KEY,
                         Days INTEGER NOT NULL,
@@ -102,6 +101,11 @@ public static class MidaDexExtensions
             {
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = "ALTER TABLE LogEntries ADD COLUMN LogSource TEXT NULL; CREATE INDEX IF NOT EXISTS IX_LogEntries_LogSource ON LogEntries(LogSource);";
+                cmd.ExecuteNonQuery();
+            }
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "CREATE INDEX IF NOT EXISTS IX_LogEntries_LogSource ON LogEntries(LogSource);";
                 cmd.ExecuteNonQuery();
             }
         }
