@@ -826,6 +826,7 @@ public class LogBrowser : ComponentBase, IDisposable
 
             filteredTotal = result.FilteredTotal;
             entries = result.Entries;
+            loadError = null;
             // "total" w nagłówku = liczba rekordów w trybie zapytania
             total = filteredTotal;
 
