@@ -460,10 +460,10 @@ namespace PelvoTor.BackgroundServices
 
         private async void DoWork(object? state)
         {
-            await ReloadSettingsAsync();
             bool licenseFailed = false;
             try
             {
+                await ReloadSettingsAsync();
                 if (!_demoSettings.Enabled && !_license.HasAccess("PELVOTOR"))
                 {
                     _log.LogWarning("Brak ważnej licencji PelvoTor. Po uzyskaniu licencji zrestartuj aplikację.");
