@@ -110,6 +110,7 @@ public sealed class LiveDashboardTests(DemoPelvoTorApp app) : IDisposable
         _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         _ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
 
+        await app.CopyLastCollectedDayToTodayAsync();
         await SetHiddenAsync();
         var page = _ctx.Render<LiveDashboard>();
         await page.WaitForAssertionAsync(() => Assert.NotEmpty(page.FindAll("[data-metric]")), TimeSpan.FromSeconds(10));

@@ -90,6 +90,7 @@ public sealed class PageScriptTests(DemoPelvoTorApp app) : IDisposable
     [Fact]
     public async Task TvChartSlideDrawsBarsThatTheStylesheetPlacesAndThemes()
     {
+        await app.CopyLastCollectedDayToTodayAsync();
         var tv = Context().Render<TvMode>();
 
         await tv.WaitForAssertionAsync(() => Assert.NotEmpty(tv.FindAll(".tv-bar")), TimeSpan.FromSeconds(30));

@@ -3,6 +3,9 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelvoTor.Data;
 
 namespace PelvoTor.Tests;
 
@@ -47,4 +50,25 @@ public class PelvoTorApp : WebApplicationFactory<Program>
 public sealed class DemoPelvoTorApp : PelvoTorApp
 {
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("DemoMode:Enabled", "true");
+
+    /// <summary>The demo history skips weekends: copies the last collected day to today, so that "today" has work on any day the tests run.</summary>
+    public async Task CopyLastCollectedDayToTodayAsync()
+    {
+        await using var db = await Services.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync();
+        var today = DateTime.Today;
+        if (await db.OrderInfo.AnyAsync(o => o.CollectingStartedAt >= today)) return;
+        var last = (await db.OrderInfo.MaxAsync(o => o.CollectingStartedAt))!.Value.Date;
+        var shift = today - last;
+        var nextOrderId = await db.OrderInfo.MaxAsync(o => o.OrderId) + 1;
+        var orders = await db.OrderInfo.AsNoTracking().Where(o => o.CollectingStartedAt >= last).ToListAsync();
+        foreach (var o in orders)
+        {
+            (o.Id, o.OrderId) = (0, nextOrderId++);
+            (o.CollectingStartedAt, o.CollectingFinishedAt, o.PackingStartedAt, o.PackingFinishedAt) =
+                (o.CollectingStartedAt + shift, o.CollectingFinishedAt + shift, o.PackingStartedAt + shift, o.PackingFinishedAt + shift);
+            (o.OrderPlacedAt, o.DoneStatusReachedAt, o.CreatedAt) = (o.OrderPlacedAt + shift, o.DoneStatusReachedAt + shift, o.CreatedAt + shift);
+        }
+        db.OrderInfo.AddRange(orders);
+        await db.SaveChangesAsync();
+    }
 }
