@@ -22,6 +22,7 @@ public sealed class GuardTests : IAsyncLifetime
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         _server = builder.Build();
         _server.MapGet("/pkg.zip", () => Results.File(Package(), "application/zip"));
+        _server.MapGet("/bez-dll.zip", () => Results.File(Package(complete: false), "application/zip"));
         _server.MapGet("/corrupt.zip", () => Results.File("PK\u0003\u0004 to nie jest zip"u8.ToArray(), "application/zip"));
         _server.MapGet("/api/version/{app}", (string app) => Results.Json(new
         {
@@ -34,7 +35,7 @@ public sealed class GuardTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _server.DisposeAsync();
 
-    private static byte[] Package()
+    private static byte[] Package(bool complete = true)
     {
         using var stream = new MemoryStream();
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
@@ -45,7 +46,7 @@ public sealed class GuardTests : IAsyncLifetime
                 entry.Write(content);
             }
             Add("PelvoTor.exe", "nowy exe"u8.ToArray());
-            Add("PelvoTor.dll", File.ReadAllBytes(typeof(Program).Assembly.Location));
+            if (complete) Add("PelvoTor.dll", File.ReadAllBytes(typeof(Program).Assembly.Location));
             Add("PelvoTor.deps.json", "{}"u8.ToArray());
             Add("PelvoTor.runtimeconfig.json", "{}"u8.ToArray());
             Add("wwwroot/css/app.css", "body{}"u8.ToArray());
@@ -75,6 +76,16 @@ public sealed class GuardTests : IAsyncLifetime
         Assert.Equal("{\"stare\":true}", File.ReadAllText(Path.Combine(install, "appsettings.json")));
         Assert.Equal("LICENCJA", File.ReadAllText(Path.Combine(install, "license.dat")));
         Assert.Equal("DANE", File.ReadAllText(Path.Combine(install, "pelvotor.db")));
+    }
+
+    [Fact]
+    public async Task ApplyWithoutAVersionDownloadsANewAddressInsteadOfTheFailedPackage()
+    {
+        var failed = await UpdateApplier.ApplyAsync(_url + "/bez-dll.zip", InstallType.None);
+        Assert.Equal("Aktualizacja nie powiodła się: Paczka aktualizacji nie zawiera pliku PelvoTor.dll.", failed.Message);
+
+        var result = await UpdateApplier.ApplyAsync(_url + "/pkg.zip", InstallType.None);
+        Assert.True(result.Ok, result.Message);
     }
 
     [Fact]

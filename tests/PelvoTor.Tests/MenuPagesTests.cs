@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvoTor.Components.Pages;
 using PelvoTor.Data;
+using PelvoTor.Services;
 
 namespace PelvoTor.Tests;
 
@@ -59,6 +60,23 @@ public sealed class MenuPagesTests(PelvoTorApp app) : IClassFixture<PelvoTorApp>
 
         await page.WaitForAssertionAsync(() => Assert.Contains("Nie można usunąć bazowego konta admin.", page.Find(".alert-danger").TextContent));
         Assert.NotNull(await _scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>().FindByNameAsync("admin"));
+    }
+
+    [Fact]
+    public async Task AnAdminWhoIsNotSuperAdminCannotTakeTheRoleOfAnotherAdmin()
+    {
+        var users = _scope.ServiceProvider.GetRequiredService<UserManagementService>();
+        var manager = _scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
+        Assert.True((await users.CreateUserAsync("kierownik", "Kierownik-123!", true, [])).ok);
+        Assert.True((await users.CreateUserAsync("zastepca", "Zastepca-123!", true, [])).ok);
+        var actor = await manager.FindByNameAsync("kierownik");
+        var target = await manager.FindByNameAsync("zastepca");
+
+        var (ok, error) = await users.UpdatePermissionsAsync(actor!.Id, target!.Id, makeAdmin: false, ["notes"]);
+
+        Assert.False(ok);
+        Assert.Equal("Tylko SuperAdmin może nadawać rolę Admin.", error);
+        Assert.True(await manager.IsInRoleAsync(target, "Admin"));
     }
 
     [Fact]

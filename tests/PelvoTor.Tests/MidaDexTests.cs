@@ -3,6 +3,7 @@ using MidaDex;
 using MidaDex.Components.Pages;
 using MidaDex.Data;
 using MidaDex.Services;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -51,6 +52,26 @@ public sealed class MidaDexTests : IAsyncLifetime
 
     private static LogQueryParams Query(IReadOnlyList<string>? levels = null, string? search = null, string? source = null)
         => new(DateTime.UtcNow.AddHours(-1), levels, search, source, null, 100);
+
+    [Fact]
+    public void LegacyLogDatabaseGetsTheLogSourceColumnAndTheSettingsTable()
+    {
+        var legacy = $"DataSource={Path.Combine(_dir, "legacy.db")}";
+        using var conn = new SqliteConnection(legacy);
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "CREATE TABLE LogEntries (Id INTEGER PRIMARY KEY AUTOINCREMENT, Timestamp TEXT NOT NULL, Level TEXT NOT NULL, " +
+            "Message TEXT NOT NULL, Exception TEXT NULL, SourceContext TEXT NULL, Properties TEXT NULL, App TEXT NOT NULL);";
+        cmd.ExecuteNonQuery();
+
+        new ServiceCollection().AddMidaDex(new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["MidaDex:ConnectionString"] = legacy }).Build());
+
+        cmd.CommandText = "SELECT COUNT(*) FROM pragma_table_info('LogEntries') WHERE name = 'LogSource';";
+        Assert.Equal(1L, cmd.ExecuteScalar());
+        cmd.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE name IN ('LogSettings', 'IX_LogEntries_LogSource');";
+        Assert.Equal(2L, cmd.ExecuteScalar());
+    }
 
     [Fact]
     public async Task AppEventsReachSqliteAndReaderFiltersThem()

@@ -185,4 +185,25 @@ public sealed class WebAppTests(PelvoTorApp app) : IClassFixture<PelvoTorApp>
         Assert.Equal(2, chemia.OrderCount);
         Assert.Equal(5, Assert.Single(result.Groups, g => g.Group == "T-Papier").TotalQuantity);
     }
+
+    [Fact]
+    public async Task StatusTransitionIsTimedFromTheLastEntryBeforeItsExit()
+    {
+        var day = new DateTime(2001, 3, 5, 9, 0, 0);
+        await WithDb(db =>
+        {
+            db.StatusChangeLogs.AddRange(
+                new StatusChangeLog { OrderId = 880301, UserId = 73, FromStatus = "Nowe", ToStatus = "Zbieranie", ChangedAt = day, CreatedAt = day },
+                new StatusChangeLog { OrderId = 880301, UserId = 73, FromStatus = "Zbieranie", ToStatus = "Wstrzymane", ChangedAt = day.AddMinutes(10), CreatedAt = day },
+                new StatusChangeLog { OrderId = 880301, UserId = 73, FromStatus = "Wstrzymane", ToStatus = "Zbieranie", ChangedAt = day.AddMinutes(50), CreatedAt = day },
+                new StatusChangeLog { OrderId = 880301, UserId = 73, FromStatus = "Zbieranie", ToStatus = "Spakowane", ChangedAt = day.AddMinutes(60), CreatedAt = day });
+            return db.SaveChangesAsync();
+        });
+
+        using var scope = app.Services.CreateScope();
+        var result = await scope.ServiceProvider.GetRequiredService<StatusTrackingService>()
+            .GetStatusTransitionTimes(day.Date, day.Date, "Zbieranie", "Spakowane");
+
+        Assert.Equal(600, Assert.Single(result.Details).DurationSeconds);
+    }
 }
