@@ -299,7 +299,7 @@ namespace PelvoTor.BackgroundServices
                 foreach (var n in names)
                     ids.Add(await GetOrCreatePackerUserIdAsync(db, n));
 
-            int n_ = ids.Count;
+            int packerCount = ids.Count;
             order.PackingStartedAt = countTime;
             order.PackingFinishedAt = countTime.AddMinutes((double)points);
             order.PackingUserId = ids[0];
@@ -310,8 +310,8 @@ namespace PelvoTor.BackgroundServices
             order.CollectingFinishedAt = countTime.AddMinutes((double)points);
             order.CollectingUserId = ids[0];
 
-            double per = (double)points / n_;
-            decimal perWeight = points / n_;
+            double per = (double)points / packerCount;
+            decimal perWeight = points / packerCount;
             int it = order.ItemsCount ?? 0;
             int ln = order.OrderLinesCount ?? 0;
             foreach (long uid in ids)
@@ -325,7 +325,7 @@ namespace PelvoTor.BackgroundServices
                     ItemsCount = it,
                     OrderLinesCount = ln,
                     TotalWeight = perWeight,
-                    PackerCount = n_,
+                    PackerCount = packerCount,
                     Simulated = simulated,
                     CreatedAt = countTime
                 });
@@ -490,13 +490,13 @@ namespace PelvoTor.BackgroundServices
                         _sellasistUserState.LastJournalDate = _sellasistUserState.LastJournalDate.AddMinutes(60);
                     return;
                 }
-                var logsTODO = new List<InspigoERPConnector.Shared.Sellasist.Models.SellasistLog>();
+                var pendingLogs = new List<InspigoERPConnector.Shared.Sellasist.Models.SellasistLog>();
                 foreach (var log in journals)
                 {
                     if (!usedLogs.ContainsKey(log.Id))
-                        logsTODO.Add(log);
+                        pendingLogs.Add(log);
                 }
-                if (logsTODO.Count == 0)
+                if (pendingLogs.Count == 0)
                 {
                     await using var db = _contextFactory.CreateDbContext();
                     if (_sellasistUserState.LastJournalDate < DateTime.Now.AddMinutes(-60))
@@ -507,7 +507,7 @@ namespace PelvoTor.BackgroundServices
                 }
                 int i = 0;
                 DoingWork = true;
-                foreach (var chunk in logsTODO.Chunk(1000))
+                foreach (var chunk in pendingLogs.Chunk(1000))
                 {
                     await using var db = _contextFactory.CreateDbContext();
                     foreach (var l in chunk)

@@ -705,8 +705,8 @@ public partial class TvMode : ComponentBase, IDisposable
         // Slajd „Kurierzy” — odczytywany zawsze, niezależnie od norm i grup.
         try
         {
-            var skonferowano = Math.Clamp(settings?.TvCourierOrderRows ?? 25, 0, 50);
-            courierSummary = await CourierSvc.GetSummaryAsync(DateTime.Now, skonferowano);
+            var orderRows = Math.Clamp(settings?.TvCourierOrderRows ?? 25, 0, 50);
+            courierSummary = await CourierSvc.GetSummaryAsync(DateTime.Now, orderRows);
         }
         catch
         {
