@@ -124,14 +124,14 @@ public sealed class LogReader : IAsyncDisposable
                 while (await rdr.ReadAsync(ct))
                 {
                     var lv = rdr.GetString(0);
-                    var ct2 = rdr.GetInt64(1);
+                    var levelCount = rdr.GetInt64(1);
                     var isErrorLevel = lv == "Error" || lv == "Fatal";
                     if (isErrorLevel)
-                        stats.Errors24h += ct2;
+                        stats.Errors24h += levelCount;
                     else if (lv == "Warning")
-                        stats.Warnings24h += ct2;
+                        stats.Warnings24h += levelCount;
                     else if (lv == "Information")
-                        stats.Infos24h += ct2;
+                        stats.Infos24h += levelCount;
                 }
             }
 
