@@ -7,7 +7,7 @@ namespace PelvoTor.Guard;
 /// <summary>
 /// Współdzielone stałe (ścieżki/nazwy) — jedno źródło prawdy dla Guard, serwisu i aplikacji desktop.
 ///
-/// <b>Issue #78 — instancje nazwane:</b> ścieżki i nazwy zasobów (katalog danych, nazwa usługi
+/// <b>Instancje nazwane:</b> ścieżki i nazwy zasobów (katalog danych, nazwa usługi
 /// Windows, mutex, klucz autostartu straży — zob. <see cref="InstanceNaming"/>) zależą od instancji
 /// (plik <c>instance.json</c> obok exe, pole <c>name</c>, albo nazwa folderu aplikacji — patrz
 /// <see cref="InstanceName"/>). Instancja BEZ nazwy daje te same wartości co przed zmianą —
@@ -18,15 +18,15 @@ public static class AppState
     // --- ścieżki bazowe (niezależne od instancji — leży obok exe)
     public static string ExeDir { get; } = AppContext.BaseDirectory;
 
-    // --- issue #78: instancja nazwana (plik instance.json obok exe) ---
+    // --- instancja nazwana (plik instance.json obok exe) ---
     public const string InstanceFileName = "instance.json";
 
     private static readonly System.Lazy<string> _instanceName = new(LoadInstanceName);
 
     /// <summary>
     /// Katalog danych instancji. Kolejność:
-    /// 1) zmienna środowiskowa <c>PELVOTOR_DATA_DIR</c> — override dla kopii roboczej developera (issue #71);
-    /// 2) <c>%ProgramData%\ABStats-&lt;norm&gt;</c> gdy instancja NAZWANA (issue #78);
+    /// 1) zmienna środowiskowa <c>PELVOTOR_DATA_DIR</c> — override dla kopii roboczej developera;
+    /// 2) <c>%ProgramData%\ABStats-&lt;norm&gt;</c> gdy instancja NAZWANA;
     /// 3) inaczej <c>%ProgramData%\ABStats</c> — dotychczasowe zachowanie.
     /// </summary>
     public static string CommonDataDir { get; } =
@@ -52,7 +52,7 @@ public static class AppState
         }
         catch { /* odporne — nazwa z folderu aplikacji poniżej */ }
 
-        // Issue #78 klonowanie: kopia folderu PelvoTorApp przemianowana na PelvoTorApp-jablko
+        // Klonowanie: kopia folderu PelvoTorApp przemianowana na PelvoTorApp-jablko
         // = instancja nazwana bez ręcznego pisania instance.json.
         try { return InstanceNaming.DeriveNameFromAppDirLeaf(new DirectoryInfo(AppContext.BaseDirectory.TrimEnd([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar])).Name); }
         catch { return ""; }
@@ -73,7 +73,7 @@ public static class AppState
     /// <summary>DisplayName usługi (services.msc) — bez nazwy: <c>"PelvoTor"</c>; z nazwą: <c>"PelvoTor (jablko)"</c>.</summary>
     public static string ServiceDisplayName => InstanceNaming.DisplayNameFor(InstanceName);
 
-    /// <summary>Nazwa Mutexa straży — per interaktywny użytkownik (issue #58), z sufiksem instancji, żeby kilka straży mogło działać obok siebie na tym samym PC (issue #78).</summary>
+    /// <summary>Nazwa Mutexa straży — per interaktywny użytkownik, z sufiksem instancji, żeby kilka straży mogło działać obok siebie na tym samym PC.</summary>
     public static string GuardMutexName => $"Local\\PelvoTorGuard{InstanceSuffix}_{Environment.UserName}";
 
     /// <summary>Adres otwierania przeglądarki — port aplikacji z konfiguracji straży; przy braku lub niepoprawnym porcie adres domyślny.</summary>
@@ -97,7 +97,7 @@ public static class AppState
     /// <summary>Plik konfiguracji straży w katalogu danych instancji.</summary>
     public static string GuardConfigPath => Path.Combine(CommonDataDir, "guard.config.json");
 
-    /// <summary>Wynik operacji na usłudze (issue #83) w katalogu danych instancji.</summary>
+    /// <summary>Wynik operacji na usłudze w katalogu danych instancji.</summary>
     public static string SvcOpResultPath => Path.Combine(CommonDataDir, "svc-op.result.txt");
 
     /// <summary>Tworzy katalog danych instancji, jeśli nie istnieje; błędy są ignorowane.</summary>

@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace PelvoTor.Guard;
 
 /// <summary>
-/// Czysta, testowalna logika nazewnicza instancji "PelvoTor" (issue #78 — dwa lub więcej portali
+/// Czysta, testowalna logika nazewnicza instancji "PelvoTor" (dwa lub więcej portali
 /// na jednym PC). Zero zależności od Windows/ASP.NET/Blazor — współdzielona przez Guard i serwis,
 /// żeby nazwy zasobów (katalog danych, nazwa usługi, display name, klucze autostartu)
 /// <b>nigdy</b> nie rozjechały się między procesami.
@@ -40,7 +40,7 @@ public static class InstanceNaming
     /// Normalizuje surową nazwę instancji (np. "jablko") do bezpiecznego identyfikatora na dysku/w
     /// nazwach zasobów Windows: same litery/cyfry/myślnik/podkreślenie (ASCII), spacje → myślnik, skrajne
     /// myślniki obcinane, max 32 znaki. Pusta/whitespace → pusty string (czyli: bez sufiksu
-    /// = zachowanie pojedynczej instancji sprzed issue #78).
+    /// = zachowanie pojedynczej instancji).
     /// </summary>
     public static string Sanitize(string? raw)
     {
@@ -105,7 +105,7 @@ public static class InstanceNaming
     }
 
     /// <summary>
-    /// Wyprowadza nazwę instancji z nazwy FOLDERU aplikacji (issue #78: klonowanie przez Explorer —
+    /// Wyprowadza nazwę instancji z nazwy FOLDERU aplikacji (klonowanie przez Explorer —
     /// kopiujesz folder <c>PelvoTorApp</c>, zmieniasz mu nazwę na np. <c>PelvoTorApp-jablko</c> i
     /// odpalasz). Wzorzec <c>PelvoTorApp-&lt;nazwa&gt;</c> → zwraca <c>&lt;nazwa&gt;</c> po sanityzacji.
     /// Folder nazwany dokładnie <c>PelvoTorApp</c>, folder nie pasujący do wzorca lub pusty input
