@@ -150,7 +150,7 @@ public class UserManagementService
     }
 
     // Resetuje hasło użytkownika bez podawania starego hasła.
-    // Tylko SuperAdmin może resetować hasła SuperAdmin.
+    // Tylko SuperAdmin może resetować hasła SuperAdmin i cudzych kont Admin.
     public async Task<(bool ok, string error)> ChangePasswordAsync(string actorId, string targetUserId, string newPassword)
     {
         var target = await _userManager.FindByIdAsync(targetUserId);
@@ -166,6 +166,11 @@ public class UserManagementService
         if (targetIsSuperAdmin && !actorIsSuperAdmin)
         {
             return (false, "Nie można zmienić hasła konta SuperAdmin.");
+        }
+
+        if (await _userManager.IsInRoleAsync(target, "Admin") && !actorIsSuperAdmin && actor?.Id != target.Id)
+        {
+            return (false, "Tylko SuperAdmin może zmienić hasło konta Admin.");
         }
 
         var token = await _userManager.GeneratePasswordResetTokenAsync(target);

@@ -63,7 +63,7 @@ public sealed class MenuPagesTests(PelvoTorApp app) : IClassFixture<PelvoTorApp>
     }
 
     [Fact]
-    public async Task AnAdminWhoIsNotSuperAdminCannotTakeTheRoleOfAnotherAdmin()
+    public async Task AnAdminWhoIsNotSuperAdminCannotTakeTheRoleOrThePasswordOfAnotherAdmin()
     {
         var users = _scope.ServiceProvider.GetRequiredService<UserManagementService>();
         var manager = _scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
@@ -77,6 +77,12 @@ public sealed class MenuPagesTests(PelvoTorApp app) : IClassFixture<PelvoTorApp>
         Assert.False(ok);
         Assert.Equal("Tylko SuperAdmin może nadawać rolę Admin.", error);
         Assert.True(await manager.IsInRoleAsync(target, "Admin"));
+
+        (ok, error) = await users.ChangePasswordAsync(actor.Id, target.Id, "Przejete-123!");
+        Assert.False(ok);
+        Assert.Equal("Tylko SuperAdmin może zmienić hasło konta Admin.", error);
+        Assert.True(await manager.CheckPasswordAsync(target, "Zastepca-123!"));
+        Assert.True((await users.ChangePasswordAsync(actor.Id, actor.Id, "Kierownik-456!")).ok);
     }
 
     [Fact]
