@@ -64,6 +64,7 @@ public sealed class GuardSelfUpdateService
             }
         }
 
+        File.Delete(PendingPath);
         if (Directory.Exists(FilesDir)) Directory.Delete(FilesDir, recursive: true);
         ZipFile.ExtractToDirectory(ZipPath, FilesDir);
         if (!File.Exists(Path.Combine(FilesDir, "PelvoTor.Guard.exe")))

@@ -131,6 +131,26 @@ public sealed class GuardTests : IAsyncLifetime
         }
     }
 
+    [Fact]
+    public async Task GuardPackageWithoutItsExeLeavesNoEarlierVersionWaitingForTheSwap()
+    {
+        var work = Path.Combine(AppState.CommonDataDir, "guard-update");
+        Directory.CreateDirectory(Path.Combine(work, "files"));
+        File.WriteAllText(Path.Combine(work, "pending.txt"), "99.0.0.0");
+        var original = AppState.UpdateCheckBaseUrl;
+        try
+        {
+            AppState.UpdateCheckBaseUrl = _url + "/api/version/";
+            var error = await Assert.ThrowsAsync<InvalidDataException>(() => new GuardSelfUpdateService().CheckAndDownloadAsync(useBeta: false));
+            Assert.Equal("Paczka Guarda nie zawiera PelvoTor.Guard.exe.", error.Message);
+            Assert.False(File.Exists(Path.Combine(work, "pending.txt")));
+        }
+        finally
+        {
+            AppState.UpdateCheckBaseUrl = original;
+        }
+    }
+
     [Theory]
     [InlineData(false, false, 14, 0, false)]  // dzień, nie pierwszy cykl
     [InlineData(true, false, 14, 0, true)]    // force
